@@ -95,7 +95,7 @@ namespace BelriMex.DeviceAPI
 
         public bool CreateFile(string file)
         {
-            return true;
+            return Copy(new MemoryStream(), file, null);
         }
 
         public bool Rename(string source, string dest)
@@ -103,7 +103,7 @@ namespace BelriMex.DeviceAPI
             lock (mutex)
             {
                 ftp.RenameFile(source, dest, true);
-                return false;
+                return true;
             }
         }
 
@@ -160,7 +160,7 @@ namespace BelriMex.DeviceAPI
 
         public string[] GetDirectories(string dir)
         {
-            dir = "/";
+            dir += "/";
             string[] dirs = getFiles(dir, true);
             return dirs;
         }
