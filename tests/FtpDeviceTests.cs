@@ -17,7 +17,7 @@ public class FtpServer : IDisposable
     public FtpServer()
     {
         Directory.CreateDirectory(Dir);
-        Port = freePort();
+        Port = FreePort();
         server = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + Port + " -w -d " + Dir) { UseShellExecute = false, RedirectStandardError = true });
         server.BeginErrorReadLine();
         for (int i = 0; ; i++)
@@ -34,7 +34,7 @@ public class FtpServer : IDisposable
         }
     }
 
-    public static int freePort()
+    public static int FreePort()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -132,6 +132,6 @@ public class FtpDeviceTests : IClassFixture<FtpServer>
     public void DisconnectedWhenNothingListens()
     {
         FTPDevice device;
-        Assert.False(connect(FtpServer.freePort(), out device));
+        Assert.False(connect(FtpServer.FreePort(), out device));
     }
 }
