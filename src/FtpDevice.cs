@@ -12,6 +12,7 @@ namespace BelriMex.DeviceAPI
 
         event ConnectionDelegate connected;
         event ConnectionDelegate disconnected;
+        bool? state;
         public event ConnectionDelegate Connected
         {
             add
@@ -19,6 +20,8 @@ namespace BelriMex.DeviceAPI
                 lock (this)
                 {
                     connected += value;
+                    if (state == true)
+                        value(this, true);
                 }
             }
             remove
@@ -36,6 +39,8 @@ namespace BelriMex.DeviceAPI
                 lock (this)
                 {
                     disconnected += value;
+                    if (state == false)
+                        value(this, false);
                 }
             }
             remove
@@ -63,20 +68,35 @@ namespace BelriMex.DeviceAPI
             }
             catch (Exception)
             {
-                if (disconnected != null)
-                    disconnected(this, false);
+                lock (this)
+                {
+                    state = false;
+                    if (disconnected != null)
+                        disconnected(this, false);
+                }
             }
         }
         public void ftp_Connected(IAsyncResult connected)
         {
-            if (this.connected != null)
-                this.connected(this, true);
+            lock (this)
+            {
+                state = true;
+                if (this.connected != null)
+                    this.connected(this, true);
+            }
         }
 
         public bool DeleteDirectory(string dir, bool recursive)
         {
             lock (mutex)
             {
+                if (recursive)
+                {
+                    foreach (string sub in GetDirectories(dir))
+                        DeleteDirectory(dir + "/" + sub, true);
+                    foreach (string file in GetFiles(dir))
+                        ftp.DeleteFile(dir + "/" + file);
+                }
                 ftp.ChangeDir("/");
                 ftp.RemoveDir(dir);
                 return true;

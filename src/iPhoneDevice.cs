@@ -85,7 +85,10 @@ namespace BelriMex.DeviceAPI
             exe = Path.Combine(exe, "files");
 
             if (!Directory.Exists(exe))
+            {
                 Show("Can't find update files. Please extract all the files into a directory");
+                return false;
+            }
             string[] files = Directory.GetFiles(exe);
             foreach (string file in files)
             {
@@ -230,6 +233,7 @@ namespace BelriMex.DeviceAPI
             phone.GetFileInfo(files, out size, out isdir);
             byte[] data = new byte[size];
             file.Read(data, 0, data.Length);
+            file.Close();
             return data; 
         }
 
@@ -238,6 +242,7 @@ namespace BelriMex.DeviceAPI
             files = ROOT + files;
             iPhoneFile file = iPhoneFile.OpenWrite(phone, files);
             file.Write(data, 0, data.Length);
+            file.Close();
         }
     }
 }

@@ -131,7 +131,7 @@ namespace BelriMex.DeviceAPI.iTunes
     public class iPhoneFile : FileStream
     {
         private iPhoneFile(string path, FileMode mode, FileAccess access)
-            : base(path, mode, access, FileShare.ReadWrite | FileShare.Delete)
+            : base(path, mode, access)
         {
         }
 
@@ -143,12 +143,6 @@ namespace BelriMex.DeviceAPI.iTunes
         public static iPhoneFile OpenWrite(iPhone phone, string path)
         {
             return new iPhoneFile(phone.local(path), FileMode.Create, FileAccess.Write);
-        }
-
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            base.Write(buffer, offset, count);
-            Flush();
         }
     }
 }

@@ -64,6 +64,7 @@ public class FtpDeviceTests : IClassFixture<FtpServer>
         bool? result = null;
         ManualResetEvent done = new ManualResetEvent(false);
         device = new FTPDevice("127.0.0.1", port);
+        Thread.Sleep(300);
         device.Connected += (sender, connected) => { result = connected; done.Set(); };
         device.Disconnected += (sender, connected) => { result = connected; done.Set(); };
         done.WaitOne(10000);
@@ -122,10 +123,13 @@ public class FtpDeviceTests : IClassFixture<FtpServer>
         Assert.False(Directory.Exists(local("edit/empty")));
         Assert.True(device.CreateFile("/edit/full/new.cbz"));
         Assert.Equal(0, new FileInfo(local("edit/full/new.cbz")).Length);
+        device.CreateDirectory("/edit/full/book.cbd");
+        device.CreateFile("/edit/full/book.cbd/page.jpg");
 
         IOException error = Assert.Throws<IOException>(() => device.DeleteDirectory("/edit/full", false));
         Assert.StartsWith("550", error.Message);
-        Assert.True(device.DeleteFile("/edit/full/new.cbz"));
+        Assert.True(device.DeleteDirectory("/edit/full", true));
+        Assert.False(Directory.Exists(local("edit/full")));
     }
 
     [Fact]

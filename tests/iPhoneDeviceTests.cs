@@ -9,10 +9,13 @@ using Xunit;
 
 public class iPhoneDeviceTests
 {
+    static readonly string files = Path.Combine(Path.GetDirectoryName(typeof(iPhoneDevice).Module.FullyQualifiedName), "files");
+
     static string phone(bool jailbroken)
     {
         string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         Directory.CreateDirectory(Path.Combine(root, "private/var/mobile/Media"));
+        Directory.CreateDirectory(Path.Combine(root, "Applications"));
         string apps = Path.Combine(root, jailbroken ? "private/var/mobile/Applications/ABC" : "Applications");
         Directory.CreateDirectory(Path.Combine(apps, "Comic Reader Mobi.app"));
         Directory.CreateDirectory(Path.Combine(apps, "Comic Reader Mobi Lite.app"));
@@ -53,6 +56,7 @@ public class iPhoneDeviceTests
         Assert.Equal(total, done);
         device.WriteFile("/list.txt", Encoding.UTF8.GetBytes("written"));
         Assert.Equal("written", Encoding.UTF8.GetString(device.ReadFile("/list.txt")));
+        device.WriteFile("/list.txt", Encoding.UTF8.GetBytes("again"));
         Assert.Equal(new[] { "book.cbd" }, device.GetDirectories(""));
         Assert.Equal(new[] { "list.txt" }, device.GetFiles(""));
         device.Rename("/list.txt", "/renamed.txt");
@@ -72,7 +76,18 @@ public class iPhoneDeviceTests
     [Fact]
     public void JailbrokenPhoneGetsFullAppUpdated()
     {
-        string files = Path.Combine(Path.GetDirectoryName(typeof(iPhoneDevice).Module.FullyQualifiedName), "files");
+        if (Directory.Exists(files))
+            Directory.Delete(files, true);
+        phone(true);
+        object crash = null;
+        AppDomain.CurrentDomain.UnhandledException += (sender, args) => crash = args.ExceptionObject;
+        new iPhoneDevice();
+        closeMessage();
+        Thread.Sleep(1000);
+        Assert.Null(crash);
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+            form.Invoke(new Action(form.Close));
+
         Directory.CreateDirectory(files);
         File.WriteAllText(Path.Combine(files, "ComicReader"), "new build");
         string apps = Path.Combine(phone(true), "private/var/mobile/Applications/ABC");
