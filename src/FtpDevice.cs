@@ -56,7 +56,7 @@ namespace BelriMex.DeviceAPI
 
         public FTPDevice(string ip, int port)
         {
-            ftp = new BelriMex.DeviceAPI.FTP.FtpClient(ip, "anonymous", "", 3, port);
+            ftp = new FtpClient(ip, "anonymous", "", 3, port);
             ThreadPool.QueueUserWorkItem(this.login);
         }
         private void login(object NULL)
@@ -159,7 +159,7 @@ namespace BelriMex.DeviceAPI
                     check = "-";
                 foreach (string file in files)
                 {
-                    string[] Parts = file.Split(new char[] { ' ' }, 9, System.StringSplitOptions.RemoveEmptyEntries);
+                    string[] Parts = file.Split(new char[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries);
                     if (Parts.Length != 9)
                         continue;
                     string Name = Parts[8];
@@ -181,11 +181,10 @@ namespace BelriMex.DeviceAPI
         public string[] GetDirectories(string dir)
         {
             dir += "/";
-            string[] dirs = getFiles(dir, true);
-            return dirs;
+            return getFiles(dir, true);
         }
 
-        public bool Copy(System.IO.Stream source, string dest, FileProgress progress)
+        public bool Copy(Stream source, string dest, FileProgress progress)
         {
             lock (mutex)
             {
