@@ -38,7 +38,7 @@ namespace BelriMex.DeviceAPI
         private void jailbroken_Connect(object sender, ConnectEventArgs args)
         {
             isJailbroken = true;
-            bool exists = jailbroken.Exists("/");
+            jailbroken.Exists("/");
 
             string[] apps = jailbroken.GetDirectories(JailBrokenRoot);
             foreach (string app in apps)
@@ -72,11 +72,9 @@ namespace BelriMex.DeviceAPI
         }
         private void replace(string exe, string dir)
         {
-            string temp = exe;
-            exe = Path.GetFileName(exe);
-            byte[] data = File.ReadAllBytes(temp);
+            byte[] data = File.ReadAllBytes(exe);
             var stream = new MemoryStream(data);
-            jailbroken.Copy(stream, dir + "/" + exe);
+            jailbroken.Copy(stream, dir + "/" + Path.GetFileName(exe));
         }
 
         private bool testNew(string dir, bool fail)
