@@ -59,7 +59,7 @@ namespace BelriMex.DeviceAPI
             ftp = new FtpClient(ip, "anonymous", "", 3, port);
             ThreadPool.QueueUserWorkItem(this.login);
         }
-        private void login(object NULL)
+        private void login(object o)
         {
             try
             {
@@ -76,7 +76,7 @@ namespace BelriMex.DeviceAPI
                 }
             }
         }
-        public void ftp_Connected(IAsyncResult connected)
+        public void ftp_Connected(IAsyncResult result)
         {
             lock (this)
             {
@@ -137,7 +137,7 @@ namespace BelriMex.DeviceAPI
             }
         }
 
-        public void WriteFile(string files, byte[] data)
+        public void WriteFile(string file, byte[] data)
         {
             throw new NotSupportedException();
         }

@@ -70,24 +70,24 @@ namespace BelriMex.DeviceAPI
             }
             return false;
         }
-        private void replace(string exe, string dir)
+        private void replace(string file, string dir)
         {
-            byte[] data = File.ReadAllBytes(exe);
+            byte[] data = File.ReadAllBytes(file);
             var stream = new MemoryStream(data);
-            jailbroken.Copy(stream, dir + "/" + Path.GetFileName(exe));
+            jailbroken.Copy(stream, dir + "/" + Path.GetFileName(file));
         }
 
         private bool testNew(string dir, bool fail)
         {
-            string exe = Path.GetDirectoryName(this.GetType().Module.FullyQualifiedName);
-            exe = Path.Combine(exe, "files");
+            string folder = Path.GetDirectoryName(this.GetType().Module.FullyQualifiedName);
+            folder = Path.Combine(folder, "files");
 
-            if (!Directory.Exists(exe))
+            if (!Directory.Exists(folder))
             {
                 Show("Can't find update files. Please extract all the files into a directory");
                 return false;
             }
-            string[] files = Directory.GetFiles(exe);
+            string[] files = Directory.GetFiles(folder);
             foreach (string file in files)
             {
                 replace(file, dir);
@@ -222,23 +222,23 @@ namespace BelriMex.DeviceAPI
         }
 
 
-        public byte[] ReadFile(string files)
+        public byte[] ReadFile(string path)
         {
-            files = ROOT + files;
+            path = ROOT + path;
             bool isdir;
-            iPhoneFile file = iPhoneFile.OpenRead(phone, files);
+            iPhoneFile file = iPhoneFile.OpenRead(phone, path);
             ulong size;
-            phone.GetFileInfo(files, out size, out isdir);
+            phone.GetFileInfo(path, out size, out isdir);
             byte[] data = new byte[size];
             file.Read(data, 0, data.Length);
             file.Close();
             return data; 
         }
 
-        public void WriteFile(string files, byte[] data)
+        public void WriteFile(string path, byte[] data)
         {
-            files = ROOT + files;
-            iPhoneFile file = iPhoneFile.OpenWrite(phone, files);
+            path = ROOT + path;
+            iPhoneFile file = iPhoneFile.OpenWrite(phone, path);
             file.Write(data, 0, data.Length);
             file.Close();
         }
