@@ -23,14 +23,19 @@ public class iPhoneDeviceTests
         return root;
     }
 
+    static int closeForms()
+    {
+        Form[] forms = Application.OpenForms.Cast<Form>().ToArray();
+        foreach (Form form in forms)
+            form.Invoke(new Action(form.Close));
+        return forms.Length;
+    }
+
     static void closeMessage()
     {
         for (int i = 0; i < 100; i++)
         {
-            Form[] forms = Application.OpenForms.Cast<Form>().ToArray();
-            foreach (Form form in forms)
-                form.Invoke(new Action(form.Close));
-            if (forms.Length > 0)
+            if (closeForms() > 0)
                 return;
             Thread.Sleep(100);
         }
@@ -85,8 +90,7 @@ public class iPhoneDeviceTests
         closeMessage();
         Thread.Sleep(1000);
         Assert.Null(crash);
-        foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
-            form.Invoke(new Action(form.Close));
+        closeForms();
 
         Directory.CreateDirectory(files);
         File.WriteAllText(Path.Combine(files, "ComicReader"), "new build");
